@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.ExceptionServices;
@@ -243,9 +244,20 @@ namespace MaxCreaseBindings
     }
     public class IsCreasePredicate
     {
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool Evaluate(TraversalNode node)
+        {
+            return (node as TraversalCreaseNode) != null;
+        }
     }
     public class IsEdgeCreasePredicate
     {
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static unsafe bool Evaluate(TraversalNode node)
+        {
+            CreaseSet* pCreaseSet = TraversalCreaseNode.GetCreaseSet(node);
+            return null != pCreaseSet && pCreaseSet->IsEdge();
+        }
     }
     public class IsObjectsNodePredicate
     {
@@ -258,6 +270,12 @@ namespace MaxCreaseBindings
     }
     public class TraversalObjectsNode : TraversalBaseNode
     {
+        internal unsafe TraversalObjectsNode(CreaseNodeComparer comparer)
+            : base(Name(), (ReferenceTarget*)0)
+        {
+            mComparer = comparer;
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object other)
         {
@@ -311,6 +329,12 @@ namespace MaxCreaseBindings
     }
     public class IsVertexCreasePredicate
     {
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static unsafe bool Evaluate(TraversalNode node)
+        {
+            CreaseSet* pCreaseSet = TraversalCreaseNode.GetCreaseSet(node);
+            return null != pCreaseSet && !pCreaseSet->IsEdge();
+        }
     }
     public partial class NameProperty : GenericPropertyDescriptor < TraversalBaseNode, String >
     {
@@ -397,6 +421,12 @@ namespace MaxCreaseBindings
 {
     public class SceneCreaseNotificationListener : IDisposable
     {
+        public unsafe SceneCreaseNotificationListener(Explorer explorer)
+        {
+            mListener = new ManagedServices.NativeListenerHandle();
+            mListener.Reset(NativeSceneCreaseNotificationListener.Create(explorer));
+        }
+
         private unsafe void ResetListener()
         {
             mListener.Reset(null);
@@ -405,6 +435,7 @@ namespace MaxCreaseBindings
 
         public void Detach()
         {
+            ResetListener();
         }
 
         [HandleProcessCorruptedStateExceptions]
@@ -543,6 +574,38 @@ namespace MaxCreaseBindings
             return new TraversalRootCreaseNode();
         }
 
+        public override void UpdateChildList(TraversalNode parent)
+        {
+            base.UpdateChildList(parent);
+            unsafe
+            {
+                if (parent is TraversalRootCreaseNode)
+                {
+                    CreaseSet*[] creaseSets = MaxScene.GetCreaseSets();
+                    for (int i = 0; i < creaseSets.Length; ++i)
+                    {
+                        if (creaseSets[i]->IsEdge() ? mPolicy.TraversalDisplayEdgeCreases : mPolicy.TraversalDisplayVertexCreases)
+                        {
+                            UniquelyAddChild(parent, new TraversalCreaseNode(creaseSets[i]));
+                        }
+                    }
+                }
+                else if (parent is TraversalCreaseNode && SceneTraversalPolicy.DisplayObjects)
+                {
+                    UniquelyAddChild(parent, new TraversalObjectsNode(new CreaseNodeComparer(TraversalCreaseNode.GetCreaseSet(parent))));
+                }
+                else if (parent is TraversalObjectsNode)
+                {
+                    INode*[] nodes = TraversalCreaseNode.GetCreaseSet(parent.ParentNode)->GetNodes();
+                    for (int i = 0; i < nodes.Length; ++i)
+                    {
+                        UniquelyAddChild(parent, new TraversalSceneNode(nodes[i]));
+                    }
+                }
+            }
+            GC.KeepAlive(this);
+        }
+
         internal override CreaseTraversalBasePolicy CreateTraversalPolicy()
         {
             return new SceneCreaseTraversalPolicy();
@@ -553,6 +616,16 @@ namespace MaxCreaseBindings
         unsafe public TraversalSceneNode (INode* pNode)
             : base((ReferenceTarget*)pNode)
         {
+        }
+
+        internal override unsafe string GetName()
+        {
+            return ((INode*)Target)->GetName();
+        }
+
+        internal override unsafe void SetName(string name)
+        {
+            ((INode*)Target)->SetName(name);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -603,6 +676,27 @@ namespace MaxCreaseBindings
             return false;
         }
 
+        public override unsafe void Execute()
+        {
+            List<IntPtr> nodes = new List<IntPtr>();
+            TraversalNode[] rgpNodes = Explorer.GetSelectedNodes(false, false, false);
+            for (int i = 0; i < rgpNodes.Length; ++i)
+            {
+                CreaseSet* pCreaseSet = TraversalCreaseNode.GetCreaseSet(rgpNodes[i]);
+                if (null == pCreaseSet)
+                {
+                    continue;
+                }
+                INode*[] creaseNodes = pCreaseSet->GetNodes();
+                for (int j = 0; j < creaseNodes.Length; ++j)
+                {
+                    nodes.Add((IntPtr)creaseNodes[j]);
+                }
+            }
+            MaxScene.SelectNodes(nodes);
+            GC.KeepAlive(this);
+        }
+
         public static Command Create()
         {
             return new SelectObjectsByCreaseCommand();
@@ -643,6 +737,22 @@ namespace MaxCreaseBindings
                 }
             }
             return false;
+        }
+
+        public override unsafe void Execute()
+        {
+            List<IntPtr> nodes = new List<IntPtr>();
+            TraversalNode[] rgpNodes = Explorer.GetSelectedNodes(false, false, false);
+            for (int i = 0; i < rgpNodes.Length; ++i)
+            {
+                TraversalSceneNode sceneNode = rgpNodes[i] as TraversalSceneNode;
+                if (null != sceneNode)
+                {
+                    nodes.Add((IntPtr)sceneNode.Target);
+                }
+            }
+            MaxScene.SelectNodes(nodes);
+            GC.KeepAlive(this);
         }
 
         public static Command Create()

@@ -42,6 +42,17 @@ namespace MaxCreaseBindings
     #region BASE TRAVERSAL NODE
     public abstract class TraversalBaseNode : MaxExplorerBindings.ReferenceTargetTraversalNode
     {
+        protected unsafe TraversalBaseNode(string name, ReferenceTarget* target)
+            : base(target)
+        {
+            mCustomizedName = name;
+        }
+
+        protected unsafe TraversalBaseNode(ReferenceTarget* target)
+            : base(target)
+        {
+        }
+
         public override void DropReferences()
         {
             List<TraversalNode> customizedChildren = mCustomizedChildren;
@@ -80,6 +91,12 @@ namespace MaxCreaseBindings
     #endregion
     internal class CreaseNodeComparer
     {
+        internal unsafe CreaseNodeComparer(CreaseSet* pCreaseSet)
+        {
+            mpComparer = new ManagedServices.NativeComparerHandle();
+            mpComparer.Reset(MarshalingHelper.CreateComparer(pCreaseSet));
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object from)
         {
