@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
     [Serializable]
     internal class ModuleLoadException : Exception
@@ -33,10 +33,7 @@ namespace b
         // Constructors
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
-            string entryName = "NestedException";
-            Type type = typeof(Exception);
-            NestedException = (Exception)info.GetValue(entryName, type);
-            GC.KeepAlive(this);
+            NestedException = (Exception)info.GetValue("NestedException", typeof(Exception));
         }
 
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException) : base(message, innerException)
@@ -49,74 +46,42 @@ namespace b
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            Exception value = NestedException;
-            Type type = typeof(Exception);
-            info.AddValue("NestedException", value, type);
-            GC.KeepAlive(this);
+            info.AddValue("NestedException", NestedException, typeof(Exception));
         }
 
         public override string ToString()
         {
-            Type type = GetType();
-            string str1;
+            string innerExceptionText;
             if (InnerException != null)
             {
-                str1 = InnerException.ToString();
+                innerExceptionText = InnerException.ToString();
             }
             else
             {
-                str1 = string.Empty;
+                innerExceptionText = string.Empty;
             }
 
-            string str2;
+            string nestedExceptionText;
             if (NestedException != null)
             {
-                str2 = NestedException.ToString();
+                nestedExceptionText = NestedException.ToString();
             }
             else
             {
-                str2 = string.Empty;
+                nestedExceptionText = string.Empty;
             }
 
-            object[] values = new object[4];
-            values[0] = type;
-            string str3;
+            string message;
             if (Message != null)
             {
-                str3 = Message;
+                message = Message;
             }
             else
             {
-                str3 = string.Empty;
+                message = string.Empty;
             }
 
-            values[1] = str3;
-            string str4;
-            if (str1 != null)
-            {
-                str4 = str1;
-            }
-            else
-            {
-                str4 = string.Empty;
-            }
-
-            values[2] = str4;
-            string str5;
-            if (str2 != null)
-            {
-                str5 = str2;
-            }
-            else
-            {
-                str5 = string.Empty;
-            }
-
-            values[3] = str5;
-            string formatString = "\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n";
-            string result = string.Format(formatString, values);
-            GC.KeepAlive(this);
-            return result;
+            return string.Format(formatString, GetType(), message, innerExceptionText, nestedExceptionText);
         }
 
         // Properties
@@ -138,10 +103,10 @@ namespace b
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler handler1 = new EventHandler(this.SingletonDomainUnload);
+            EventHandler handler = new EventHandler(this.SingletonDomainUnload);
             AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.DomainUnload += handler1;
-            currentDomain.ProcessExit += handler1;
+            currentDomain.DomainUnload += handler;
+            currentDomain.ProcessExit += handler;
         }
 
         [SecurityCritical]
@@ -154,18 +119,18 @@ namespace b
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
@@ -175,12 +140,12 @@ namespace b
         [SecurityCritical, PrePrepareMethod]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 IEnumerator enumerator = this.GetEnumerator();
                 try
                 {
@@ -191,17 +156,16 @@ namespace b
                 }
                 finally
                 {
-                    IEnumerator enumerator2 = enumerator;
-                    IDisposable disposable1 = enumerator2 as IDisposable;
-                    if (disposable1 != null)
+                    IDisposable disposable = enumerator as IDisposable;
+                    if (disposable != null)
                     {
-                        disposable1.Dispose();
+                        disposable.Dispose();
                     }
                 }
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
