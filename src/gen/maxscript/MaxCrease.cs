@@ -186,7 +186,7 @@ namespace MaxCreaseBindings
 
         internal TraversalNode GetSingleSelectedNode()
         {
-            if ((Explorer)null == Explorer)
+            if (null == Explorer)
             {
                 return null;
             }
@@ -197,7 +197,7 @@ namespace MaxCreaseBindings
                 return NodeResult;
             }
             GC.KeepAlive(this);
-            return (TraversalNode)null;
+            return null;
         }
     }
     public partial class CreaseSetDisplayProperty : GenericPropertyDescriptor < TraversalBaseNode, Boolean >
@@ -264,14 +264,13 @@ namespace MaxCreaseBindings
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool Evaluate(TraversalNode node)
         {
-            Type MaxCreaseBindings_TraversalObjectsNodeTyperef = typeof(TraversalObjectsNode);
-            return node.GetType() == MaxCreaseBindings_TraversalObjectsNodeTyperef;
+            return node.GetType() == typeof(TraversalObjectsNode);
         }
     }
     public class TraversalObjectsNode : TraversalBaseNode
     {
         internal unsafe TraversalObjectsNode(CreaseNodeComparer comparer)
-            : base(Name(), (ReferenceTarget*)0)
+            : base(Name(), null)
         {
             mComparer = comparer;
         }
@@ -280,7 +279,7 @@ namespace MaxCreaseBindings
         public override bool Equals(object other)
         {
             TraversalObjectsNode objectsNode = other as TraversalObjectsNode;
-            if ((TraversalObjectsNode)null != objectsNode)
+            if (null != objectsNode)
             {
                 bool result = mComparer.Equals(objectsNode.mComparer);
                 GC.KeepAlive(this);
@@ -305,7 +304,7 @@ namespace MaxCreaseBindings
         private static string Name()
         {
             string resourceString = MaxCreaseBindingsResources.GetString("TraversalObjectsNodeName");
-            if ((string)null != resourceString)
+            if (null != resourceString)
             {
                 return resourceString;
             }
@@ -323,8 +322,7 @@ namespace MaxCreaseBindings
             {
                 return 0;
             }
-            Type MaxCreaseBindings_TraversalCreaseNodeTyperef = typeof(TraversalCreaseNode);
-            return (uint)(node.GetType() == MaxCreaseBindings_TraversalCreaseNodeTyperef == false ? 0 : -1161645398);
+            return (uint)(node.GetType() == typeof(TraversalCreaseNode) ? -1161645398 : 0);
         }
     }
     public class IsVertexCreasePredicate
@@ -449,7 +447,7 @@ namespace MaxCreaseBindings
                 }
                 finally
                 {
-                    ((IDisposable)mListener).Dispose();
+                    mListener.Dispose();
                 }
             }
             ResetListener();
@@ -537,7 +535,7 @@ namespace MaxCreaseBindings
     public class TraversalRootCreaseNode : TraversalBaseNode
     {
         public unsafe TraversalRootCreaseNode()
-            : base(Name(), (ReferenceTarget*)0)
+            : base(Name(), null)
         {
         }
 
@@ -548,7 +546,7 @@ namespace MaxCreaseBindings
         private static string Name()
         {
             string resourceString = MaxCreaseBindingsResources.GetString("TraversalRootCreaseNode");
-            if ((string)null != resourceString)
+            if (null != resourceString)
             {
                 return resourceString;
             }
@@ -659,15 +657,14 @@ namespace MaxCreaseBindings
         [return: MarshalAs(UnmanagedType.U1)]
         public override Boolean IsValid()
         {
-            if ((Explorer)null == Explorer)
+            if (null == Explorer)
             {
                 return false;
             }
             TraversalNode[] rgpNodes = Explorer.GetSelectedNodes(false, false, false);
             for (int i = 0; i < rgpNodes.Length; ++i)
             {
-                Type MaxCreaseBindings_TraversalCreaseNodeTyperef = typeof(TraversalCreaseNode);
-                if (rgpNodes[i].GetType() == MaxCreaseBindings_TraversalCreaseNodeTyperef)
+                if (rgpNodes[i].GetType() == typeof(TraversalCreaseNode))
                 {
                     GC.KeepAlive(this);
                     return true;
@@ -722,15 +719,14 @@ namespace MaxCreaseBindings
         [return: MarshalAs(UnmanagedType.U1)]
         public override Boolean IsValid()
         {
-            if ((Explorer)null == Explorer)
+            if (null == Explorer)
             {
                 return false;
             }
             TraversalNode[] rgpNodes = Explorer.GetSelectedNodes(false, false, false);
             for (int i = 0; i < rgpNodes.Length; ++i)
             {
-                Type MaxCreaseBindings_TraversalSceneNodeTyperef = typeof(TraversalSceneNode);
-                if (rgpNodes[i].GetType() == MaxCreaseBindings_TraversalSceneNodeTyperef)
+                if (rgpNodes[i].GetType() == typeof(TraversalSceneNode))
                 {
                     GC.KeepAlive(this);
                     return true;
@@ -785,8 +781,7 @@ namespace MaxCreaseBindings
 
         public Size GetCurrentIconSize()
         {
-            var iconSize = new Size( 16, 16 );
-            var result = iconSize;
+            Size result = GetIconSize();
             GC.KeepAlive(this);
             return result;
         }

@@ -102,7 +102,7 @@ namespace MaxCreaseBindings
         {
             bool Result;
             CreaseNodeComparer derivedClass = from as CreaseNodeComparer;
-            if ((CreaseNodeComparer)null == derivedClass)
+            if (null == derivedClass)
             {
                 return false;
             }
@@ -157,20 +157,19 @@ namespace MaxCreaseBindings
 
         internal static void AppendArray(IList<TraversalNode> destinationArray, IEnumerable<TraversalNode> sourceArray)
         {
-            IEnumerator<TraversalNode> enumerator = ((IEnumerable<TraversalNode>)sourceArray).GetEnumerator();
+            IEnumerator<TraversalNode> enumerator = sourceArray.GetEnumerator();
             try
             {
                 while (enumerator.MoveNext())
                 {
-                    TraversalNode current = enumerator.Current;
-                    destinationArray.Add(current);
+                    destinationArray.Add(enumerator.Current);
                 }
             }
             finally
             {
-                if ((IEnumerator<TraversalNode>)enumerator != (IEnumerator<TraversalNode>)null)
+                if (null != enumerator)
                 {
-                    ((IDisposable)enumerator).Dispose();
+                    enumerator.Dispose();
                 }
             }
         }
