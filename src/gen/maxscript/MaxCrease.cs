@@ -17,14 +17,7 @@ namespace ManagedServices
         [HandleProcessCorruptedStateExceptions]
         protected void Dispose([MarshalAs (UnmanagedType.U1)] bool disposing)
         {
-            if (disposing)
-            {
-                ReleasePointer();
-            }
-            else
-            {
-                ReleasePointer();
-            }
+            ReleasePointer();
         }
 
         public void Dispose()
@@ -441,14 +434,8 @@ namespace MaxCreaseBindings
         {
             if (disposing)
             {
-                try
-                {
-                    return;
-                }
-                finally
-                {
-                    mListener.Dispose();
-                }
+                mListener.Dispose();
+                return;
             }
             ResetListener();
         }

@@ -101,15 +101,15 @@ namespace MaxCreaseBindings
         public override bool Equals(object from)
         {
             bool Result;
-            CreaseNodeComparer derivedClass = from as CreaseNodeComparer;
-            if (null == derivedClass)
+            CreaseNodeComparer otherComparer = from as CreaseNodeComparer;
+            if (null == otherComparer)
             {
                 return false;
             }
             unsafe
             {
                 NativeCreaseNodeComparer* NativeCreaseNodeComparerPtr = mpComparer.Get();
-                NativeCreaseNodeComparer* NativeCreaseNodeComparerPtr2 = derivedClass.mpComparer.Get();
+                NativeCreaseNodeComparer* NativeCreaseNodeComparerPtr2 = otherComparer.mpComparer.Get();
                 if (MarshalingHelper.HashComparer(NativeCreaseNodeComparerPtr) != MarshalingHelper.HashComparer(NativeCreaseNodeComparerPtr2))
                 {
                     Result = false;
