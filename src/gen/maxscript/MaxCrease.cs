@@ -64,28 +64,28 @@ namespace MaxCreaseBindings
         public static int Undoable = 2;
         public static int HoldAccept = 4;
     }
-    public abstract class CreaseContainerPropertyDescriptor<PropertyType_> : GenericPropertyDescriptor < TraversalNode, PropertyType_ >
+    public abstract class CreaseContainerPropertyDescriptor<TValue> : GenericPropertyDescriptor < TraversalNode, TValue >
     {
-        public CreaseContainerPropertyDescriptor(string propertyName, string displayName, int flags_)
+        public CreaseContainerPropertyDescriptor(string propertyName, string displayName, int flags)
             : base(propertyName, displayName)
         {
-            flags = flags_;
+            mFlags = flags;
         }
         protected override object DoGetValue(TraversalNode component)
         {
             return DoCreaseContainerGetValue(component);
         }
 
-        protected override void DoSetValue(TraversalNode component, PropertyType_ value)
+        protected override void DoSetValue(TraversalNode component, TValue value)
         {
             DoCreaseContainerSetValue(component, value);
         }
 
         protected abstract object DoCreaseContainerGetValue(TraversalNode component);
 
-        protected abstract void DoCreaseContainerSetValue(TraversalNode component, PropertyType_ value);
+        protected abstract void DoCreaseContainerSetValue(TraversalNode component, TValue value);
 
-        private int flags;
+        private int mFlags;
     }
     public partial class ColorProperty : CreaseContainerPropertyDescriptor < Color >
     {

@@ -108,15 +108,15 @@ namespace MaxCreaseBindings
             }
             unsafe
             {
-                NativeCreaseNodeComparer* NativeCreaseNodeComparerPtr = mpComparer.Get();
-                NativeCreaseNodeComparer* NativeCreaseNodeComparerPtr2 = otherComparer.mpComparer.Get();
-                if (MarshalingHelper.HashComparer(NativeCreaseNodeComparerPtr) != MarshalingHelper.HashComparer(NativeCreaseNodeComparerPtr2))
+                NativeCreaseNodeComparer* pComparer = mpComparer.Get();
+                NativeCreaseNodeComparer* pOtherComparer = otherComparer.mpComparer.Get();
+                if (MarshalingHelper.HashComparer(pComparer) != MarshalingHelper.HashComparer(pOtherComparer))
                 {
                     Result = false;
                 }
                 else
                 {
-                    Result = 0 == MarshalingHelper.CompareComparers(NativeCreaseNodeComparerPtr, NativeCreaseNodeComparerPtr2);
+                    Result = 0 == MarshalingHelper.CompareComparers(pComparer, pOtherComparer);
                 }
             }
             GC.KeepAlive(this);
